@@ -54,6 +54,23 @@ namespace Jallezo.Wpf
                 AppLogger.Info(
                     $"Server backup settings loaded. Enabled: {Settings.Cloud.CloudBackupEnabled}, Provider: {Settings.Cloud.Provider}, Every days: {Settings.Cloud.BackupEveryDays}, Last: {Settings.Cloud.LastCloudBackupUtc?.ToString("O") ?? "-"}");
 
+                AppearanceService.ApplyTheme(AppearanceService.Load());
+
+                var safetyBackup = await StartupSafetyBackupService.CreateBeforeUpdateBackupSafeAsync();
+
+                if (!safetyBackup.Success)
+                {
+                    AppLogger.Critical("Startup stopped: safety backup failed. " + safetyBackup.Details);
+
+                    ShowSafeErrorMessage(
+                        "Jallezo startup greška",
+                        safetyBackup.Message + "\n\n" + safetyBackup.Details + "\n\n" +
+                        "Log fajl:\n" + AppLogger.CurrentLogPath);
+
+                    Shutdown();
+                    return;
+                }
+
                 await StartApplicationAsync();
             }
             catch (Exception ex)

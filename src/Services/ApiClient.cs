@@ -1,5 +1,5 @@
 /*
- * Sends JSON POST requests to a fixed server base address and reads the JSON replies. One static
+ * Sends JSON POST requests to the panel server's base address and reads the JSON replies. One static
  * HttpClient is built once and shared by every ApiClient instance, with a 15-second timeout and
  * JSON Accept and X-App-Key headers on each request.
  */
@@ -25,7 +25,7 @@ namespace Jallezo.Wpf.Services
         {
             var client = new HttpClient
             {
-                BaseAddress = new Uri("https://panel.example/"),
+                BaseAddress = new Uri(Environment.GetEnvironmentVariable("JALLEZO_PANEL_URL") ?? "https://panel.example/"),
                 Timeout = TimeSpan.FromSeconds(15)
             };
 

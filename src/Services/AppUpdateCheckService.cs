@@ -8,7 +8,8 @@ namespace Jallezo.Wpf.Services;
 
 public static class AppUpdateCheckService
 {
-    private const string LatestVersionUrl = "https://panel.jallezo.example/api/app-version/latest";
+    private static readonly string LatestVersionUrl =
+        (Environment.GetEnvironmentVariable("JALLEZO_PANEL_URL") ?? "https://panel.jallezo.example/").TrimEnd('/') + "/api/app-version/latest";
 
     public static async Task<AppUpdateCheckResult> CheckForUpdateSafeAsync()
     {

@@ -699,6 +699,9 @@ body {{
 
         private void SetButtonsEnabled(bool enabled)
         {
+            BtnPrint.IsEnabled = enabled;
+            BtnPdf.IsEnabled = enabled;
+            BtnZatvori.IsEnabled = enabled;
         }
     }
 }

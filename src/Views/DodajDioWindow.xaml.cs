@@ -1,0 +1,67 @@
+using System;
+using System.Windows;
+using System.Windows.Input;
+using Jallezo.Wpf.Dialogs;
+using Jallezo.Wpf.Models;
+
+namespace Jallezo.Wpf.Views;
+
+public partial class DodajDioWindow : Window
+{
+    public DioStavka Dio { get; private set; } = new DioStavka();
+
+    public DodajDioWindow()
+    {
+        InitializeComponent();
+        Loaded += (_, __) => TxtNaziv.Focus();
+    }
+
+    private void Header_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        try { DragMove(); } catch { }
+    }
+
+    private void Window_KeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Escape)
+        {
+            DialogResult = false;
+            Close();
+            return;
+        }
+
+        if (e.Key == Key.Enter)
+            BtnDodaj_Click(this, new RoutedEventArgs());
+    }
+
+    private void BtnOdustani_Click(object sender, RoutedEventArgs e)
+    {
+        DialogResult = false;
+        Close();
+    }
+
+    private void BtnDodaj_Click(object sender, RoutedEventArgs e)
+    {
+        if (string.IsNullOrWhiteSpace(TxtNaziv.Text))
+        {
+            JallezoMessageBoxCompat.Show(
+                "Naziv dijela je obavezan.",
+                "Upozorenje",
+                MessageBoxButton.OK,
+                MessageBoxImage.Warning);
+
+            TxtNaziv.Focus();
+            return;
+        }
+
+        Dio = new DioStavka
+        {
+            Naziv = TxtNaziv.Text.Trim(),
+            Kolicina = int.TryParse(TxtKolicina.Text, out var kolicina) ? kolicina : 1,
+            Cijena = decimal.TryParse(TxtCijena.Text, out var cijena) ? cijena : 0m
+        };
+
+        DialogResult = true;
+        Close();
+    }
+}
