@@ -105,7 +105,7 @@ public static class AppInfoService
             "Aplikacija: " + AppName + Environment.NewLine +
             "Verzija: " + GetInstalledVersion() + Environment.NewLine +
             "Product verzija: " + GetProductVersion() + Environment.NewLine +
-            "Machine ID: " + GetMachineId() + Environment.NewLine +
+            "Machine ID: " + MachineService.GetMachineId() + Environment.NewLine +
             "OS: " + GetOsInfo() + Environment.NewLine +
             "Runtime: " + GetRuntimeInfo() + Environment.NewLine +
             "Baza: " + AppPaths.DatabasePath + Environment.NewLine +

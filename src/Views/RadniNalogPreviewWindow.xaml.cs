@@ -652,7 +652,18 @@ body {{
                 settings.ShouldPrintSelectionOnly = false;
                 settings.ScaleFactor = 1.0;
 
-                var status = await PreviewWebView.CoreWebView2.PrintAsync(settings);
+                var dialog = new Microsoft.Win32.SaveFileDialog
+                {
+                    FileName = $"RN-{_nalogId:00000}.pdf",
+                    Filter = "PDF (*.pdf)|*.pdf"
+                };
+
+                if (dialog.ShowDialog(this) != true)
+                    return;
+
+                var status = await PreviewWebView.CoreWebView2.PrintToPdfAsync(dialog.FileName, settings)
+                    ? CoreWebView2PrintStatus.Succeeded
+                    : CoreWebView2PrintStatus.OtherError;
 
                 stopwatch.Stop();
 

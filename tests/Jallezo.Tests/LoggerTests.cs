@@ -7,7 +7,7 @@ namespace Jallezo.Tests;
 public class LoggerTests
 {
     [Fact]
-    public void ExportLogsToZip_PacksRecentLogsAndSupportInfo()
+    public void SupportExport_PacksRecentLogs_AndNamesTheLicenceMachineId()
     {
         AppLogger.Info("Log export test line.");
         var target = Path.Combine(Path.GetTempPath(), "jallezo-tests", "export-" + Guid.NewGuid().ToString("N"));
@@ -24,5 +24,8 @@ public class LoggerTests
         Assert.NotNull(info);
         using (var reader = new StreamReader(info.Open()))
             Assert.Contains("Included log files: 1", reader.ReadToEnd());
+
+        // The support text shows the same machine ID that the licence and backup calls send.
+        Assert.Contains("Machine ID: " + MachineService.GetMachineId(), AppInfoService.GetSupportInfoText());
     }
 }

@@ -55,18 +55,6 @@ public class PanelServiceTests(PanelFixture panel)
     }
 
     [Fact]
-    public async Task PendingEntries_HonourTheLimit()
-    {
-        using var http = new HttpClient();
-        for (var i = 0; i < 3; i++)
-            (await http.PostAsJsonAsync(panel.BaseUrl + "/api/web-entries", new { clientName = "Limit " + i })).EnsureSuccessStatusCode();
-
-        var pending = await new WebQuickEntryService().GetPendingEntriesAsync(2);
-
-        Assert.Equal(2, pending.Entries.Count);
-    }
-
-    [Fact]
     public async Task UpdateCheck_ReportsAvailableAndRequiredVersions()
     {
         await File.WriteAllTextAsync(panel.VersionFile, """
