@@ -4,7 +4,6 @@
  * throws, as ApiClient does, so callers can tell "refused" from "server not reachable".
  */
 using System;
-using System.Reflection;
 using System.Threading.Tasks;
 
 namespace Jallezo.Wpf.Services
@@ -30,7 +29,7 @@ namespace Jallezo.Wpf.Services
                 LicenseKey = (licenseKey ?? "").Trim(),
                 MachineId = MachineService.GetMachineId(),
                 DeviceName = MachineService.GetDeviceName(),
-                AppVersion = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "1.0.0"
+                AppVersion = AppInfoService.GetInstalledVersion()
             };
 
             return _apiClient.PostJsonAsync<LicenseRequest, LicenseResponse>(url, request);
