@@ -366,11 +366,13 @@ namespace Jallezo.Wpf
                     return;
                 }
 
-                var uploadResult = serverBackupService
+                // Run off the UI thread: its awaits would otherwise wait for the dispatcher that
+                // this blocking call holds.
+                var uploadResult = Task.Run(() => serverBackupService
                     .UploadBackupAsync(
                         backupPath,
                         Settings,
-                        "scheduled-7-days")
+                        "scheduled-7-days"))
                     .GetAwaiter()
                     .GetResult();
 
