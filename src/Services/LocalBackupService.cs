@@ -22,6 +22,7 @@ public sealed class LocalBackupService
                 return BackupResult.CreateSkipped("Database file was not found.");
             }
 
+            SqliteConnection.ClearAllPools();
             var databaseFile = new FileInfo(AppPaths.DatabasePath);
             var currentFingerprint = DatabaseFingerprint.FromFile(databaseFile);
 

@@ -15,9 +15,8 @@ public class BackupTests
         db.Klijenti.Add(new Klijent { ImePrezime = ime });
         await db.SaveChangesAsync();
 
-        // Closing the pooled connections checkpoints the WAL into jallezo.db, as it is when the
-        // app starts or closes.
-        SqliteConnection.ClearAllPools();
+        // The pooled connections stay open, as in the app, so the write may still sit in
+        // jallezo.db-wal until something clears the pools.
     }
 
     private static string[] LokalniBackupi() =>
@@ -48,6 +47,21 @@ public class BackupTests
     }
 
     [Fact]
+    public async Task LocalBackup_SeesAChangeStillInTheWal()
+    {
+        await ZapisiUBazuAsync("Prva sesija");
+        var service = new LocalBackupService();
+        Assert.True((await service.CreateBackupAsync("app-close", force: true)).Success);
+
+        await ZapisiUBazuAsync("Druga sesija");
+        var nakonIzmjene = await service.CreateBackupAsync("app-close");
+        Assert.True(nakonIzmjene.Success, nakonIzmjene.Message);
+
+        var bezIzmjene = await service.CreateBackupAsync("app-close");
+        Assert.True(bezIzmjene.IsSkipped);
+    }
+
+    [Fact]
     public async Task LocalBackup_KeepsOnlyTheNewest()
     {
         await ZapisiUBazuAsync("Rotacija");
@@ -68,6 +82,7 @@ public class BackupTests
     public async Task SafetyBackup_CopiesOncePerAppVersionAndDatabaseState()
     {
         await ZapisiUBazuAsync("Prije update-a");
+        SqliteConnection.ClearAllPools(); // the app runs it at start, before the database is opened
         File.Delete(Path.Combine(AppPaths.BackupsFolder, "before_update_state.txt"));
 
         var prvi = await StartupSafetyBackupService.CreateBeforeUpdateBackupSafeAsync();
