@@ -51,7 +51,7 @@ public static class AppUpdateCheckService
             return new AppUpdateCheckResult
             {
                 Success = false,
-                Message = metadata?.ReleaseNotes ?? "Server nije vratio validne update podatke."
+                Message = string.IsNullOrWhiteSpace(metadata?.ReleaseNotes) ? "Server nije vratio validne update podatke." : metadata.ReleaseNotes
             };
         }
 
@@ -60,7 +60,7 @@ public static class AppUpdateCheckService
         var minimumRequiredVersion = ParseVersion(metadata.MinimumRequiredVersion);
 
         var updateAvailable = latestVersion > currentVersion;
-        var updateRequired = metadata.Mandatory || minimumRequiredVersion > currentVersion;
+        var updateRequired = (metadata.Mandatory && updateAvailable) || minimumRequiredVersion > currentVersion;
 
         return new AppUpdateCheckResult
         {

@@ -149,7 +149,8 @@ public sealed class LocalBackupService
                 return false;
             }
 
-            return state.DatabaseSizeBytes == currentFingerprint.SizeBytes &&
+            return File.Exists(state.LastBackupPath) &&
+                   state.DatabaseSizeBytes == currentFingerprint.SizeBytes &&
                    state.DatabaseLastWriteUtc == currentFingerprint.LastWriteUtc;
         }
         catch

@@ -268,7 +268,8 @@ namespace Jallezo.Wpf.Services
             string backupPath,
             AppSettings settings,
             string backupReason = "scheduled",
-            CancellationToken cancellationToken = default)
+            CancellationToken cancellationToken = default,
+            bool tokenRetried = false)
         {
             try
             {
@@ -380,9 +381,9 @@ namespace Jallezo.Wpf.Services
                 {
                     // A 401 on a token upload clears the token and saves the settings, so
                     // EnsureBackupTokenAsync asks for a new one; the whole upload then runs again
-                    // with it. A 401 on the legacy key, any other status, or a failed token fetch
-                    // falls through to the failure result.
-                    if (useBackupToken &&
+                    // with it, once. A 401 on that rerun or on the legacy key, any other status, or
+                    // a failed token fetch falls through to the failure result.
+                    if (useBackupToken && !tokenRetried &&
                         response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                     {
                         AppLogger.Warning("Server backup token was rejected. Clearing token and retrying once.");
@@ -397,7 +398,7 @@ namespace Jallezo.Wpf.Services
                         {
                             // The new call reopens the file and builds a fresh form and request,
                             // and its result is returned unchanged.
-                            return await UploadBackupAsync(backupPath, settings, backupReason, cancellationToken);
+                            return await UploadBackupAsync(backupPath, settings, backupReason, cancellationToken, tokenRetried: true);
                         }
                     }
 

@@ -81,6 +81,7 @@ namespace Jallezo.Wpf.Views
                 await UcitajRezultateAsync();
 
                 TxtRezultatiInfo.Text = "Počni kucati za pretragu.";
+                SetSearchEnabled(true);
                 TxtPretraga.Focus();
                 sw.Stop();
                 AppLogger.Info($"BrziPregledWindow initialized in {sw.ElapsedMilliseconds} ms. Items={_sviRezultati.Count}.");

@@ -54,11 +54,21 @@ public partial class DodajDioWindow : Window
             return;
         }
 
+        var kolicina = 1;
+        var cijena = 0m;
+
+        if ((!string.IsNullOrWhiteSpace(TxtKolicina.Text) && (!int.TryParse(TxtKolicina.Text, out kolicina) || kolicina < 0)) ||
+            (!string.IsNullOrWhiteSpace(TxtCijena.Text) && (!decimal.TryParse(TxtCijena.Text, out cijena) || cijena < 0)))
+        {
+            JallezoMessageBoxCompat.Show("Količina i cijena moraju biti validni brojevi.", "Upozorenje", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+
         Dio = new DioStavka
         {
             Naziv = TxtNaziv.Text.Trim(),
-            Kolicina = int.TryParse(TxtKolicina.Text, out var kolicina) ? kolicina : 1,
-            Cijena = decimal.TryParse(TxtCijena.Text, out var cijena) ? cijena : 0m
+            Kolicina = kolicina,
+            Cijena = cijena
         };
 
         DialogResult = true;

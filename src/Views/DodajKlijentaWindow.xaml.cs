@@ -58,6 +58,7 @@ namespace Jallezo.Wpf.Views
                     await UcitajKlijentaAsync(_editId.Value);
                 }
 
+                SetFormEnabled(true);
                 TxtImePrezime.Focus();
                 TxtImePrezime.SelectAll();
 

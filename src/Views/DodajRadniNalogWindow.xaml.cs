@@ -470,7 +470,7 @@ namespace Jallezo.Wpf.Views
 
                 var vozilo = await db.Vozila.FirstOrDefaultAsync(x => x.Id == voziloId);
 
-                if (vozilo != null)
+                if (vozilo != null && kilometraza > vozilo.Kilometraza)
                     vozilo.Kilometraza = kilometraza;
 
                 await db.SaveChangesAsync();

@@ -54,10 +54,19 @@ public partial class DodajServisWindow : Window
             return;
         }
 
+        var sati = 1m;
+
+        if (!string.IsNullOrWhiteSpace(TxtSati.Text) && (!decimal.TryParse(TxtSati.Text, out sati) || sati < 0))
+        {
+            JallezoMessageBoxCompat.Show("Sati moraju biti validan broj.", "Upozorenje", MessageBoxButton.OK, MessageBoxImage.Warning);
+            TxtSati.Focus();
+            return;
+        }
+
         Servis = new ServisStavka
         {
             Naziv = TxtNaziv.Text.Trim(),
-            Sati = decimal.TryParse(TxtSati.Text, out var sati) ? sati : 1m,
+            Sati = sati,
             Cijena = 50m
         };
 

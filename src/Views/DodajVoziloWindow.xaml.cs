@@ -54,6 +54,7 @@ public partial class DodajVoziloWindow : Window
             if (_editId.HasValue)
                 await UcitajVoziloAsync(_editId.Value);
 
+            SetFormEnabled(true);
             TxtMarka.Focus();
             TxtMarka.SelectAll();
 

@@ -37,8 +37,8 @@ namespace Jallezo.Wpf.Views
         /// </summary>
         private bool _isLoadedOnce;
         /// <summary>
-        /// Guards only RefreshAsync against overlapping runs; import and reject rely on
-        /// SetBusyState disabling their buttons instead.
+        /// Follows SetBusyState while a refresh, import or reject runs: RefreshAsync does not
+        /// start then, and a selection change does not turn import and reject back on.
         /// </summary>
         private bool _isBusy;
 
@@ -305,8 +305,8 @@ namespace Jallezo.Wpf.Views
                 return;
             }
 
-            BtnImportuj.IsEnabled = true;
-            BtnOdbaci.IsEnabled = true;
+            BtnImportuj.IsEnabled = !_isBusy;
+            BtnOdbaci.IsEnabled = !_isBusy;
 
             // Display turns blank or missing values into "-"; CreatedAtLocalText is shown as
             // given.
@@ -637,6 +637,7 @@ namespace Jallezo.Wpf.Views
         /// </summary>
         private void SetBusyState(bool isBusy, string? status = null)
         {
+            _isBusy = isBusy;
             BtnOsvjezi.IsEnabled = !isBusy;
             BtnOtvoriUnos.IsEnabled = !isBusy;
 

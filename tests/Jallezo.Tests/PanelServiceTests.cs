@@ -75,6 +75,15 @@ public class PanelServiceTests(PanelFixture panel)
             """);
 
         Assert.True((await AppUpdateCheckService.CheckForUpdateSafeAsync()).UpdateRequired);
+
+        // A mandatory release that is already installed asks for nothing.
+        var installed = typeof(AppUpdateCheckService).Assembly.GetName().Version;
+        await File.WriteAllTextAsync(panel.VersionFile,
+            $$"""{ "success": true, "latestVersion": "{{installed}}", "minimumRequiredVersion": "0.9", "mandatory": true }""");
+
+        var current = await AppUpdateCheckService.CheckForUpdateSafeAsync();
+        Assert.False(current.UpdateAvailable);
+        Assert.False(current.UpdateRequired);
     }
 
     [Fact]

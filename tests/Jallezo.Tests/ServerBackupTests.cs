@@ -1,6 +1,8 @@
 using Jallezo.Wpf.Data;
 using Jallezo.Wpf.Models;
 using Jallezo.Wpf.Services;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using Xunit;
 
 namespace Jallezo.Tests;
@@ -61,6 +63,19 @@ public class ServerBackupTests(PanelFixture panel)
 
         Assert.True(result.Success, result.Message);
         Assert.NotEqual("TOKEN-THE-SERVER-NEVER-ISSUED", settings.Cloud.ServerBackupToken);
+
+        // An upload address that refuses every new token too is tried twice and then fails.
+        var uploads = 0;
+        await using var refusing = WebApplication.Create();
+        refusing.Urls.Add("http://127.0.0.1:0");
+        refusing.MapPost("/upload", () => ++uploads < 5 ? Results.Unauthorized() : Results.Ok());
+        await refusing.StartAsync();
+        settings.Cloud.ServerUploadUrl = refusing.Urls.First() + "/upload";
+
+        var refused = await new ServerBackupService().UploadBackupAsync(await MakeLocalBackupAsync(), settings);
+
+        Assert.False(refused.Success);
+        Assert.Equal(2, uploads);
     }
 
     [Fact]
