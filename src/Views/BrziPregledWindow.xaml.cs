@@ -8,7 +8,6 @@ using Jallezo.Wpf.Data;
 using Jallezo.Wpf.Dialogs;
 using Jallezo.Wpf.Services;
 using Microsoft.EntityFrameworkCore;
-using WpfMessageBox = System.Windows.MessageBox;
 
 namespace Jallezo.Wpf.Views
 {

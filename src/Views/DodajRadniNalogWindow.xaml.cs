@@ -359,7 +359,7 @@ namespace Jallezo.Wpf.Views
 
         private void DgvServisi_CellEditEnding(object? sender, DataGridCellEditEndingEventArgs e)
         {
-            Dispatcher.BeginInvoke((Action)(() =>
+            Dispatcher.BeginInvoke(() =>
             {
                 foreach (var servis in servisi)
                 {
@@ -369,12 +369,12 @@ namespace Jallezo.Wpf.Views
                 }
 
                 IzracunajTotal();
-            }), DispatcherPriority.Background);
+            }, DispatcherPriority.Background);
         }
 
         private void DgvDijelovi_CellEditEnding(object? sender, DataGridCellEditEndingEventArgs e)
         {
-            Dispatcher.BeginInvoke((Action)(() =>
+            Dispatcher.BeginInvoke(() =>
             {
                 foreach (var dio in dijelovi)
                 {
@@ -384,7 +384,7 @@ namespace Jallezo.Wpf.Views
                 }
 
                 IzracunajTotal();
-            }), DispatcherPriority.Background);
+            }, DispatcherPriority.Background);
         }
 
         private async void BtnSpasi_Click(object sender, RoutedEventArgs e)

@@ -133,7 +133,7 @@ namespace Jallezo.Wpf.Views
             }
             catch (Exception ex)
             {
-                AppLogger.Error($"Failed to load pocetna license card.", ex);
+                AppLogger.Error("Failed to load pocetna license card.", ex);
                 PrimijeniBasicIzgled();
                 TxtLicencaPlan.Text = "-";
                 TxtLicencaTrajanje.Text = "Trajanje: -";
