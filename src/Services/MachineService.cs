@@ -30,9 +30,9 @@ public static class MachineService
 
     /// <summary>
     /// Возвращает "Отпечаток оборудования" (Hardware Fingerprint) ПК.
-    /// К: 1) Проверяет старый файл (обратная совместимость).
-    /// К: 2) Проверяет кэшированный ID в AppData.
-    /// К: 3) Вытаскивает SN железа из WMI.
+    /// 1) Проверяет старый файл (обратная совместимость).
+    /// 2) Проверяет кэшированный ID в AppData.
+    /// 3) Вытаскивает SN железа из WMI.
     /// </summary>
     public static string GetMachineId()
     {
